@@ -54,7 +54,11 @@ public class Publication
 
 public static class MiseAJour
 {
-    const string Origine = "https://telechargement.example/";
+    /// <summary>
+    /// The download server. The RUTRIDERS_ORIGINE environment variable, read once, points it
+    /// elsewhere, such as a test server on this machine.
+    /// </summary>
+    static readonly string Origine = Environment.GetEnvironmentVariable("RUTRIDERS_ORIGINE") ?? "https://telechargement.example/";
     const string Jeu = "rutriders-rallye.exe";
     /// <summary>
     /// Exactly three dot-separated numbers such as "1.10.3"; \A and \z anchor the whole string, so
