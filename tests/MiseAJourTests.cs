@@ -284,7 +284,7 @@ public class ExtraireTests
 
         p.taille++;
         Refuse(p, zip);
-        p = Archive(out zip, listes, "Rut-Riders-v1.2.0/" + Banc.Jeu, "Rut-Riders-v1.2.0/LISEZ-MOI.txt");
+        p.taille--;
         p.sha256 = Hacher(new byte[0]);
         Refuse(p, zip);
         // Même longueur que le préfixe attendu : sans son contrôle, le nom relatif serait listé.
