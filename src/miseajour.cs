@@ -98,10 +98,10 @@ public static class MiseAJour
 
     public static Publication Lire(string json)
     {
-        JavaScriptSerializer json0 = new JavaScriptSerializer();
+        JavaScriptSerializer lecteur = new JavaScriptSerializer();
         // 256 KiB, the same limit used when version.json is downloaded.
-        json0.MaxJsonLength = 262144;
-        Publication p = json0.Deserialize<Publication>(json);
+        lecteur.MaxJsonLength = 262144;
+        Publication p = lecteur.Deserialize<Publication>(json);
         // The archive must be between 1 byte and 2 GiB, with at most 2000 entries; only the
         // presence of the signature is checked here.
         Exiger(p != null && Regex.IsMatch(p.version ?? "", FormatVersion) && p.taille > 0 && p.taille <= 2147483648L && p.fichiers != null && p.fichiers.Length <= 2000 && p.signature != null);
