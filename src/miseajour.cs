@@ -334,7 +334,7 @@ public static class MiseAJour
             p = Lire(Encoding.UTF8.GetString(manifeste.ToArray()));
         }
         string etat = "V " + p.version;
-        string dossiersVersions = Path.Combine(racine, p.version);
+        string dossierVersion = Path.Combine(racine, p.version);
         Directory.CreateDirectory(racine);
         string versionJeu = Path.Combine(racine, "version-jeu-1.2.txt");
 
@@ -350,7 +350,7 @@ public static class MiseAJour
         }
 
         info(6, "Vérification du jeu…", etat);
-        if (!Valide(dossiersVersions, p))
+        if (!Valide(dossierVersion, p))
         {
             // Téléchargement et vérification hors du dossier officiel : un incident ne corrompt pas
             // une version déjà valide.
@@ -380,10 +380,10 @@ public static class MiseAJour
                 // The previous folder is moved aside rather than deleted, so it can be restored if
                 // the next move fails; it is removed later with the temporary folder.
                 string ancienne = Path.Combine(temporaire, "avant");
-                if (Directory.Exists(dossiersVersions))
-                    Directory.Move(dossiersVersions, ancienne);
-                try { Directory.Move(staging, dossiersVersions); }
-                catch { if (Directory.Exists(ancienne)) Directory.Move(ancienne, dossiersVersions); throw; }
+                if (Directory.Exists(dossierVersion))
+                    Directory.Move(dossierVersion, ancienne);
+                try { Directory.Move(staging, dossierVersion); }
+                catch { if (Directory.Exists(ancienne)) Directory.Move(ancienne, dossierVersion); throw; }
             }
             finally
             {
@@ -392,7 +392,7 @@ public static class MiseAJour
                 try { Directory.Delete(temporaire, true); } catch (IOException) { }
             }
             // Checks again at the final location after the move.
-            Exiger(Valide(dossiersVersions, p));
+            Exiger(Valide(dossierVersion, p));
         }
 
         // The marker is the version the downgrade check reads on later runs. It is written to a
@@ -408,7 +408,7 @@ public static class MiseAJour
         }
         NettoyerAnciennesVersions(racine, p.version);
         info(100, "Jeu à jour", etat);
-        return Path.Combine(dossiersVersions, Jeu);
+        return Path.Combine(dossierVersion, Jeu);
     }
 }
 
