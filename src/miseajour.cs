@@ -567,13 +567,13 @@ public class Lanceur : Form
     /// Called from the worker thread; Invoke waits until the UI thread has repainted. Updates are
     /// skipped before the handle exists or after disposal.
     /// </summary>
-    private void Afficher(int n, string etape, string precision)
+    private void Afficher(int pourcent, string etape, string precision)
     {
         if (IsDisposed || !IsHandleCreated)
             return;
         Invoke(new Action(delegate
         {
-            pct = n; message = etape; detail = precision; Refresh();
+            pct = pourcent; message = etape; detail = precision; Refresh();
         }));
     }
 

@@ -77,7 +77,7 @@ public class InstallationTests
     {
         string racine = Banc.Dossier();
         List<int> pourcents = new List<int>();
-        string jeu = MiseAJour.Installer(racine, delegate (int n, string etape, string detail) { pourcents.Add(n); }, Banc.Depuis(Banc.Publier("1.2.0"), new List<string>()));
+        string jeu = MiseAJour.Installer(racine, delegate (int pourcent, string etape, string detail) { pourcents.Add(pourcent); }, Banc.Depuis(Banc.Publier("1.2.0"), new List<string>()));
 
         Assert.Equal(Path.Combine(racine, "1.2.0", Banc.Jeu), jeu);
         Assert.Equal("jeu 1.2.0", File.ReadAllText(jeu));
