@@ -265,12 +265,12 @@ public static class MiseAJour
         DirectoryInfo[] dossiers;
         try
         {
-            DirectoryInfo bases = new DirectoryInfo(racine);
+            DirectoryInfo dossierRacine = new DirectoryInfo(racine);
             // A missing current folder makes GetAttributes throw FileNotFoundException, an
             // IOException caught below.
-            if ((bases.Attributes & FileAttributes.ReparsePoint) != 0 || (File.GetAttributes(Path.Combine(racine, version)) & FileAttributes.ReparsePoint) != 0)
+            if ((dossierRacine.Attributes & FileAttributes.ReparsePoint) != 0 || (File.GetAttributes(Path.Combine(racine, version)) & FileAttributes.ReparsePoint) != 0)
                 return;
-            dossiers = bases.GetDirectories();
+            dossiers = dossierRacine.GetDirectories();
         }
         catch (IOException)
         {
